@@ -1,0 +1,37 @@
+namespace GW_7433D_Utility.Properties
+{
+    [System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
+    internal class Resources
+    {
+        private static global::System.Resources.ResourceManager resourceMan;
+        private static global::System.Globalization.CultureInfo resourceCulture;
+
+        internal Resources()
+        {
+        }
+
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Resources.ResourceManager ResourceManager
+        {
+            get
+            {
+                global::System.Resources.ResourceManager resourceMan = GW_7433D_Utility.Properties.Resources.resourceMan;
+                if (resourceMan == null)
+                {
+                    global::System.Resources.ResourceManager resourceMan2 = (GW_7433D_Utility.Properties.Resources.resourceMan = new global::System.Resources.ResourceManager("GW_7433D_Utility.Properties.Resources", typeof(Resources).Assembly));
+                    resourceMan = resourceMan2;
+                }
+                return resourceMan;
+            }
+        }
+
+        [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+        internal static global::System.Globalization.CultureInfo Culture
+        {
+            get { return resourceCulture; }
+            set { resourceCulture = value; }
+        }
+    }
+}
