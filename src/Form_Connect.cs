@@ -166,7 +166,7 @@ namespace GW_7433D_Utility
                     }
                     else
                     {
-                        MForm.MyTcpClient.Close();
+                        MForm.MyTcpClient?.Close();
                         MForm.MyTcpClient = null;
                     }
                 }
@@ -222,9 +222,8 @@ namespace GW_7433D_Utility
             // and "007" is left as it is (value 7).
             if (Convert.ToUInt16(this.Text_GWID.Text) > (ushort)byte.MaxValue)
                 this.Text_GWID.Text = "255";
-            else if (Convert.ToUInt16(this.Text_GWID.Text) != (ushort)0)
-                return;
-            this.Text_GWID.Text = "1";
+            else if (Convert.ToUInt16(this.Text_GWID.Text) == (ushort)0)
+                this.Text_GWID.Text = "1";
         }
 
         protected override void Dispose(bool disposing)
