@@ -75,7 +75,6 @@ namespace GW_7433D_Utility.Tests
                 Assert.Empty(Boxes);
                 Assert.Equal(1, Main.ConnectState);
                 Assert.True(Main.Password_Enable && Main.Password_Main.Enabled && Main.Test_Main.Enabled);
-                Assert.False(Main.ConnectForm.Visible);
                 Assert.Equal(new[] { "COB-ID 182  Length 8", "COB-ID 282  Length 2" }, Ui.Items(Main.tree_GW7433D.CANopenDevice[0].List_TxPDO));
             }
         }

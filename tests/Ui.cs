@@ -81,11 +81,13 @@ namespace GW_7433D_Utility.Tests
 
         /// <summary>
         /// Opens Connect from a new main window, enters IP and Station ID and clicks Connect;
-        /// OnDialog gets the dialogs that open after that.
+        /// OnDialog gets the dialogs that open after that. A failed connect leaves the dialog open
+        /// and it is closed here; one that connected and left it open adds a line to Boxes.
         /// </summary>
         public static Form_Main Connect(out List<string> Boxes, string IP = "127.0.0.1", string ID = "1", Action<Form> OnDialog = null)
         {
             Form_Main Main = new Form_Main();
+            List<string> LeftOpen = new List<string>();
             Main.Show();
             Boxes = Run(() => Main.Connect_Main.PerformClick(), F =>
             {
@@ -94,12 +96,14 @@ namespace GW_7433D_Utility.Tests
                     Connect.Text_IP.Text = IP;
                     Connect.Text_GWID.Text = ID;
                     Connect.Btn_Connect.PerformClick();
-                    if (Connect.Visible)
-                        Connect.Close();
+                    if (Connect.Visible && !Connect.Btn_Connect.Enabled)
+                        LeftOpen.Add("Connect dialog left open");
+                    Connect.Close();
                 }
                 else
                     OnDialog?.Invoke(F);
             });
+            Boxes.AddRange(LeftOpen);
             return Main;
         }
     }
