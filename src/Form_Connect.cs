@@ -154,13 +154,15 @@ namespace GW_7433D_Utility
                         MForm.GWIDSave = MForm.ModbusID;
                         MForm.IPSave = Text_IP.Text;
                         MForm.Test_Main.Enabled = true;
-                        RegistryKey software = Registry.LocalMachine.CreateSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
+                        // The user's own hive, which needs no administrator rights.
+                        RegistryKey software = Registry.CurrentUser.CreateSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
                         if (software != null)
                         {
                             // Stores the text as typed, so a value such as "007" is saved with its
                             // leading zeros.
                             software.SetValue("IP", Text_IP.Text);
                             software.SetValue("Modbus ID", Text_GWID.Text);
+                            software.Close();
                         }
                         Close();
                     }
@@ -216,10 +218,10 @@ namespace GW_7433D_Utility
 
         private void Text_GWID_KeyUp(object sender, KeyEventArgs e)
         {
-            if (this.Text_GWID.Text == "")
+            if (!UInt16.TryParse(this.Text_GWID.Text, out _))
                 this.Text_GWID.Text = "1";
-            // Keeps the ID in 1..255. For example, empty or "0" becomes "1", "300" becomes "255",
-            // and "007" is left as it is (value 7).
+            // Keeps the ID in 1..255. For example, empty, pasted text that is no number or "0"
+            // becomes "1", "300" becomes "255", and "007" is left as it is (value 7).
             if (Convert.ToUInt16(this.Text_GWID.Text) > (ushort)byte.MaxValue)
                 this.Text_GWID.Text = "255";
             else if (Convert.ToUInt16(this.Text_GWID.Text) == (ushort)0)

@@ -110,11 +110,12 @@ namespace GW_7433D_Utility
         {
             ConnectForm = new Form_Connect(this);
             // Offers the IP and Station ID of the last successful connect.
-            RegistryKey software = Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
+            RegistryKey software = Registry.CurrentUser.OpenSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
             if (software != null)
             {
                 ConnectForm.Text_IP.Text = (string)software.GetValue("IP", ConnectForm.Text_IP.Text);
                 ConnectForm.Text_GWID.Text = (string)software.GetValue("Modbus ID", ConnectForm.Text_GWID.Text);
+                software.Close();
             }
             ConnectForm.ShowDialog();
         }

@@ -266,9 +266,8 @@ namespace GW_7433D_Utility
                     MForm.GWIDSave = MForm.ModbusID;
                     MForm.IPSave = MForm.ipAddress.ToString();
                     MForm.Test_Main.Enabled = true;
-                    // Writing under HKEY_LOCAL_MACHINE needs write access to that hive; without it
-                    // CreateSubKey throws, and no handler here catches that exception.
-                    RegistryKey ICPkey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
+                    // Written to the user's own hive, which needs no administrator rights.
+                    RegistryKey ICPkey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
                     if (ICPkey != null)
                     {
                         System.Net.IPAddress tem_ip = MForm.ipAddress;
@@ -276,6 +275,7 @@ namespace GW_7433D_Utility
                         UInt16 tem_id = MForm.GWIDSave;
                         ICPkey.SetValue("IP", tem_ip.ToString());
                         ICPkey.SetValue("Modbus ID", tem_id.ToString());
+                        ICPkey.Close();
                     }
                     // ConnectForm is closed before this form, and Password_Correct is already
                     // true, so FormClosing keeps the connection open.
@@ -366,19 +366,15 @@ namespace GW_7433D_Utility
                 {
                     Wcmd_x[17 + i] = New_passwd[i];
                 }
-                // This send has no surrounding handler, so a failure here raises the exception out
-                // of the click handler.
-                MForm.MyTcpClient.Client.SendTo(Wcmd_x, MForm.ipe);
-
                 try
                 {
+                    MForm.MyTcpClient.Client.SendTo(Wcmd_x, MForm.ipe);
                     Remote = (EndPoint)(MForm.ipe);
                     MForm.MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
 
-                    // Unlike the set path, byte 12 is not checked here; a matching header alone
-                    // counts as success.
+                    // As in the set path, byte 12 equal to 0x02 marks the device's acceptance.
                     if ((RecvCmd[6] == 0x19) && (RecvCmd[7] == 0x75) && (RecvCmd[8] == 0x04) &&
-                        (RecvCmd[9] == 0x01) && (RecvCmd[10] == 'n') )
+                        (RecvCmd[9] == 0x01) && (RecvCmd[10] == 'n') && (RecvCmd[12] == 0x02))
                     {
                         Array.Clear((Array)MForm.Password_New, 0, 8);
                         Array.Copy((Array)New_passwd, 0, (Array)(MForm.Password_New), 0, New_passwd.Length);

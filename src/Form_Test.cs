@@ -428,6 +428,7 @@ namespace GW_7433D_Utility
                 {
                     MessageBox.Show("Please re-connect to GW-7433d", "Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     this.Close();
+                    return;
                 }
             }
 
@@ -449,6 +450,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient = null;
                     MessageBox.Show("Test Connect Timeout! Please re-connect to GW-7433d", "Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     this.Close();
+                    return;
                 }
                 else
                 {
@@ -464,6 +466,7 @@ namespace GW_7433D_Utility
                         MForm.MyTcpClient = null;
                         MessageBox.Show("IP Address has changed! Please re-connect to GW-7433d", "Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
                         this.Close();
+                        return;
                     }
                 }
             }
@@ -473,6 +476,7 @@ namespace GW_7433D_Utility
                 MForm.MyTcpClient = null;
                 MessageBox.Show(err.Message, "Test", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 this.Close();
+                return;
             }
 
             // Make Modbus ID

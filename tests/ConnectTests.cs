@@ -14,6 +14,7 @@ namespace GW_7433D_Utility.Tests
         [Fact]
         public void ConnectFillsMainWindowAndNextStartOffersTheSameGateway()
         {
+            Registry.CurrentUser.DeleteSubKeyTree("SOFTWARE\\LANNOTRA\\GW-7433D", false);
             using (Gateway Gw = Ui.StartGateway())
             {
                 Gw.ModbusID = 7;
@@ -35,7 +36,8 @@ namespace GW_7433D_Utility.Tests
                 Assert.Equal(new[] { "6411:01  Length 2" }, Ui.Items(Devices[2].List_RxSDO));
                 Assert.Empty(Devices[3].List_TxPDO.Items);
 
-                RegistryKey Key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
+                // Kept in the user's own hive, which needs no administrator rights.
+                RegistryKey Key = Registry.CurrentUser.OpenSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
                 Assert.Equal("127.0.0.1", Key.GetValue("IP"));
                 Assert.Equal("7", Key.GetValue("Modbus ID"));
 
@@ -116,7 +118,7 @@ namespace GW_7433D_Utility.Tests
                 KeyPress.Invoke(Connect.Text_GWID, new object[] { Args });
                 Assert.Equal("a.-".IndexOf(Key) >= 0, Args.Handled);
             }
-            foreach (string[] Case in new[] { new[] { "300", "255" }, new[] { "0", "1" }, new[] { "", "1" }, new[] { "007", "007" } })
+            foreach (string[] Case in new[] { new[] { "300", "255" }, new[] { "0", "1" }, new[] { "", "1" }, new[] { "1.2", "1" }, new[] { "007", "007" } })
             {
                 Connect.Text_GWID.Text = Case[0];
                 KeyUp.Invoke(Connect.Text_GWID, new object[] { new KeyEventArgs(Keys.D0) });

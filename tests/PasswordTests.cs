@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using GatewayStandIn;
+using Microsoft.Win32;
 using Xunit;
 
 namespace GW_7433D_Utility.Tests
@@ -54,6 +55,7 @@ namespace GW_7433D_Utility.Tests
         [Fact]
         public void ConnectToAGatewayWithAPasswordNeedsTheRightOne()
         {
+            Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE\\LANNOTRA\\GW-7433D", false);
             using (Gateway Gw = Ui.StartGateway())
             {
                 SetPassword(Gw, "secret");
@@ -76,6 +78,8 @@ namespace GW_7433D_Utility.Tests
                 Assert.Equal(1, Main.ConnectState);
                 Assert.True(Main.Password_Enable && Main.Password_Main.Enabled && Main.Test_Main.Enabled);
                 Assert.Equal(new[] { "COB-ID 182  Length 8", "COB-ID 282  Length 2" }, Ui.Items(Main.tree_GW7433D.CANopenDevice[0].List_TxPDO));
+                // A login writes nothing that needs administrator rights.
+                Assert.Null(Registry.LocalMachine.OpenSubKey("SOFTWARE\\LANNOTRA\\GW-7433D"));
             }
         }
 
@@ -87,18 +91,23 @@ namespace GW_7433D_Utility.Tests
                 SetPassword(Gw, "old");
                 Form_Main Main = Ui.Connect(out List<string> Boxes, OnDialog: F => Type(F, "old", "", ""));
                 string Title = null;
-                bool Kept = false;
+                bool Kept = false, KeptOnRefusal = false;
                 Boxes = Ui.Run(() => Main.Password_Main.PerformClick(), F =>
                 {
                     Title = F.Text;
                     Type(F, "bad", "new1", "new1");
                     Kept = Gw.Password[0] == 'o';
+                    Gw.NewPasswordStatus = 0x01;
+                    Type(F, "old", "new1", "new1");
+                    KeptOnRefusal = Gw.Password[0] == 'o' && Main.Password_New[0] == 'o' && Gw.Saves == 0;
+                    Gw.NewPasswordStatus = 0x02;
                     Type(F, "old", "new1", "new1");
                 });
 
                 Assert.Equal("Change Password", Title);
                 Assert.True(Kept);
-                Assert.Equal(new[] { "Password Error!!", "Password Change completelty", "Save Setting completely" }, Boxes);
+                Assert.True(KeptOnRefusal);
+                Assert.Equal(new[] { "Password Error!!", "Password Change fail", "Password Change completelty", "Save Setting completely" }, Boxes);
                 Assert.Equal(Encoding.ASCII.GetBytes("new1\0\0\0\0\0"), Gw.Password);
                 Assert.Equal(1, Main.ConnectState);
                 Assert.NotNull(Main.MyTcpClient);

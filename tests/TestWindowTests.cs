@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using GatewayStandIn;
 using Xunit;
@@ -48,6 +49,29 @@ namespace GW_7433D_Utility.Tests
                 // The main window goes on with the test window's connection.
                 Boxes = Ui.Run(() => Main.Save_Main.PerformClick());
                 Assert.Equal(new[] { "Save Setting completely" }, Boxes);
+            }
+        }
+
+        [Fact]
+        public void TestWindowThatCannotReachTheGatewayClosesWithItsOneMessage()
+        {
+            using (Gateway Gw = Ui.StartGateway())
+            {
+                Form_Main Main = Ui.Connect(out List<string> Boxes);
+                // The open connection still ends the session; the new one is refused.
+                Ui.Get<TcpListener>(Gw, "Listener").Stop();
+                Boxes = Ui.Run(() => Main.Test_Main.PerformClick(), F => F.Close());
+
+                Assert.Equal(new[] { "IP Address has changed! Please re-connect to GW-7433d" }, Boxes);
+                Assert.Null(Main.MyTcpClient);
+            }
+            using (Gateway Gw = Ui.StartGateway())
+            {
+                Form_Main Main = Ui.Connect(out List<string> Boxes);
+                Gw.Dispose();
+                Boxes = Ui.Run(() => Main.Test_Main.PerformClick(), F => F.Close());
+
+                Assert.Equal(new[] { "Please re-connect to GW-7433d" }, Boxes);
             }
         }
 

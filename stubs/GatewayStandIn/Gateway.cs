@@ -34,6 +34,9 @@ namespace GatewayStandIn
         public bool HasPassword;
         /// <summary>The password as the login request carries it at bytes 16-24, zero padded.</summary>
         public Byte[] Password = new Byte[9];
+        /// <summary>The status a new password is answered with: 02 accepts it, any other value
+        /// refuses it and the password stays.</summary>
+        public Byte NewPasswordStatus = 0x02;
         public Byte[] IP = { 192, 168, 255, 1 };
         public Byte[] Mask = { 255, 255, 255, 0 };
         public Byte[] DefaultGateway = { 192, 168, 255, 254 };
@@ -159,6 +162,11 @@ namespace GatewayStandIn
                     Body.Add((Byte)(HasPassword ? 0x01 : 0x00));
                     break;
                 case 'n':
+                    if (Param == 0x01 && NewPasswordStatus != 0x02)
+                    {
+                        Body.Add(NewPasswordStatus);
+                        break;
+                    }
                     Array.Clear(Password, 0, 9);
                     HasPassword = (Param == 0x01);
                     if (!HasPassword)
