@@ -222,9 +222,9 @@ namespace GW_7433D_Utility
                 this.Text_GWID.Text = "1";
             // Keeps the ID in 1..255. For example, empty, pasted text that is no number or "0"
             // becomes "1", "300" becomes "255", and "007" is left as it is (value 7).
-            if (Convert.ToUInt16(this.Text_GWID.Text) > (ushort)byte.MaxValue)
+            if (Convert.ToUInt16(this.Text_GWID.Text) > byte.MaxValue)
                 this.Text_GWID.Text = "255";
-            else if (Convert.ToUInt16(this.Text_GWID.Text) == (ushort)0)
+            else if (Convert.ToUInt16(this.Text_GWID.Text) == 0)
                 this.Text_GWID.Text = "1";
         }
 

@@ -151,7 +151,7 @@ namespace GW_7433D_Utility
             {
                 Wcmd[6] = (Byte)ModbusID;
                 MyTcpClient.Client.SendTo(Wcmd, ipe);
-                EndPoint Remote = (EndPoint)ipe;
+                EndPoint Remote = ipe;
                 MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
             }
             catch (SocketException ex)

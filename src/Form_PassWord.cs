@@ -140,7 +140,7 @@ namespace GW_7433D_Utility
 
                     try
                     {
-                        EndPoint Remote = (EndPoint)(MForm.ipe);
+                        EndPoint Remote = MForm.ipe;
                         MForm.MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
 
                         // Only the fixed bytes at offsets 6-10 of the reply are checked; the reply
@@ -156,8 +156,8 @@ namespace GW_7433D_Utility
                                 // Password_New is cleared first because shorter passwords copy
                                 // fewer than 8 bytes and would otherwise keep the tail of an
                                 // earlier one.
-                                Array.Clear((Array)MForm.Password_New, 0, 8);
-                                Array.Copy((Array)New_passwd, 0, (Array)(MForm.Password_New), 0, New_passwd.Length);
+                                Array.Clear(MForm.Password_New, 0, 8);
+                                Array.Copy(New_passwd, 0, MForm.Password_New, 0, New_passwd.Length);
                                 MessageBox.Show("Password Setting completelty", "Set Password", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 MForm.Password_Enable = true;
                                 // These flags make FormClosing call Save_Main_Click, so closing
@@ -209,7 +209,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient.Client.SendTo(Wcmd, MForm.ipe);
                     try
                     {
-                        EndPoint Remote = (EndPoint)(MForm.ipe);
+                        EndPoint Remote = MForm.ipe;
                         MForm.MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
 
                         if ((RecvCmd[6] == 0x19) && (RecvCmd[7] == 0x75) && (RecvCmd[8] == 0x04) &&
@@ -217,8 +217,8 @@ namespace GW_7433D_Utility
                         {
                             if (RecvCmd[12] == 0x02)        // command [01]
                             {
-                                Array.Clear((Array)MForm.Password_New, 0, 8);
-                                Array.Copy((Array)Password_tem, 0, (Array)(MForm.Password_New), 0, Password_tem.Length);
+                                Array.Clear(MForm.Password_New, 0, 8);
+                                Array.Copy(Password_tem, 0, MForm.Password_New, 0, Password_tem.Length);
                                 MForm.Password_Correct = true;
                                 MForm.ConnectState = 1;
                             }
@@ -323,7 +323,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient.Client.SendTo(Wcmd, MForm.ipe);
                     try
                     {
-                        Remote = (EndPoint)(MForm.ipe);
+                        Remote = MForm.ipe;
                         MForm.MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
 
                         if ((RecvCmd[6] == 0x19) && (RecvCmd[7] == 0x75) && (RecvCmd[8] == 0x04) &&
@@ -369,15 +369,15 @@ namespace GW_7433D_Utility
                 try
                 {
                     MForm.MyTcpClient.Client.SendTo(Wcmd_x, MForm.ipe);
-                    Remote = (EndPoint)(MForm.ipe);
+                    Remote = MForm.ipe;
                     MForm.MyTcpClient.Client.ReceiveFrom(RecvCmd, ref Remote);
 
                     // As in the set path, byte 12 equal to 0x02 marks the device's acceptance.
                     if ((RecvCmd[6] == 0x19) && (RecvCmd[7] == 0x75) && (RecvCmd[8] == 0x04) &&
                         (RecvCmd[9] == 0x01) && (RecvCmd[10] == 'n') && (RecvCmd[12] == 0x02))
                     {
-                        Array.Clear((Array)MForm.Password_New, 0, 8);
-                        Array.Copy((Array)New_passwd, 0, (Array)(MForm.Password_New), 0, New_passwd.Length);
+                        Array.Clear(MForm.Password_New, 0, 8);
+                        Array.Copy(New_passwd, 0, MForm.Password_New, 0, New_passwd.Length);
                         MessageBox.Show("Password Change completelty", "Change Password", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         MForm.Password_NeedReBoot = true;
                         MForm.Password_SaveSet = true;

@@ -500,7 +500,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient.Client.SendTo(btID, MForm.ipe);
                     try
                     {
-                        EndPoint ep = (EndPoint)MForm.ipe;
+                        EndPoint ep = MForm.ipe;
                         // This is a single receive, and the reply check assumes the whole reply
                         // arrived in it.
                         MForm.MyTcpClient.Client.ReceiveFrom(btRead, ref ep);
@@ -531,7 +531,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient.Client.SendTo(btDiscovery, MForm.ipe);
                     try
                     {
-                        EndPoint ep = (EndPoint)MForm.ipe;
+                        EndPoint ep = MForm.ipe;
                         MForm.MyTcpClient.Client.ReceiveFrom(btRead1, ref ep);
                         // Only a reply whose bytes 6 to 9 match the expected header is parsed. Any
                         // other reply leaves the fields empty and the timer off.
@@ -699,7 +699,7 @@ namespace GW_7433D_Utility
                     MForm.MyTcpClient.Client.SendTo(btExitTest, MForm.ipe);
                     try
                     {
-                        EndPoint ep = (EndPoint)MForm.ipe;
+                        EndPoint ep = MForm.ipe;
                         MForm.MyTcpClient.Client.ReceiveFrom(btRead, ref ep);
                     }
                     catch (SocketException readerr)
@@ -736,7 +736,7 @@ namespace GW_7433D_Utility
                     // The reply body starts at offset 10 with the gateway error byte and the node
                     // count, followed by one variable-length block per node.
                     UInt16 count = 10;
-                    EndPoint ep = (EndPoint)MForm.ipe;
+                    EndPoint ep = MForm.ipe;
                     MForm.MyTcpClient.Client.ReceiveFrom(btRead, ref ep);
 
                     // The lists are cleared before parsing, so a reply that does not contain the
