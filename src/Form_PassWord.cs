@@ -270,10 +270,9 @@ namespace GW_7433D_Utility
                     RegistryKey ICPkey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\LANNOTRA\\GW-7433D");
                     if (ICPkey != null)
                     {
-                        System.Net.IPAddress tem_ip = MForm.ipAddress;
                         // The unit ID is stored as decimal text, for example 1 becomes "1".
                         UInt16 tem_id = MForm.GWIDSave;
-                        ICPkey.SetValue("IP", tem_ip.ToString());
+                        ICPkey.SetValue("IP", MForm.ipAddress.ToString());
                         ICPkey.SetValue("Modbus ID", tem_id.ToString());
                         ICPkey.Close();
                     }

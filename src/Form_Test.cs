@@ -437,8 +437,8 @@ namespace GW_7433D_Utility
                 MForm.MyTcpClient = new TcpClient();
 
                 // Connect to GW-7433d and set Timeout = 3s
-                MForm.MyResult = MForm.MyTcpClient.Client.BeginConnect(IPAddress.Parse(MForm.IPSave), Convert.ToInt32("502"), null, null);
-                MForm.ipe = new IPEndPoint(IPAddress.Parse(MForm.IPSave), Convert.ToInt32("502"));
+                MForm.MyResult = MForm.MyTcpClient.Client.BeginConnect(IPAddress.Parse(MForm.IPSave), 502, null, null);
+                MForm.ipe = new IPEndPoint(IPAddress.Parse(MForm.IPSave), 502);
                 // BeginConnect has no timeout of its own, so the wait handle caps it at 3000 ms.
                 // If IsCompleted is still false afterwards, the connect did not finish in time.
                 MForm.MyResult.AsyncWaitHandle.WaitOne(3000, true);

@@ -17,11 +17,9 @@ namespace GW_7433D_Utility.Properties
         {
             get
             {
-                global::System.Resources.ResourceManager resourceMan = GW_7433D_Utility.Properties.Resources.resourceMan;
                 if (resourceMan == null)
                 {
-                    global::System.Resources.ResourceManager resourceMan2 = (GW_7433D_Utility.Properties.Resources.resourceMan = new global::System.Resources.ResourceManager("GW_7433D_Utility.Properties.Resources", typeof(Resources).Assembly));
-                    resourceMan = resourceMan2;
+                    resourceMan = new global::System.Resources.ResourceManager("GW_7433D_Utility.Properties.Resources", typeof(Resources).Assembly);
                 }
                 return resourceMan;
             }
