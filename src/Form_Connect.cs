@@ -259,7 +259,7 @@ namespace GW_7433D_Utility
             this.Btn_Connect.Click += new EventHandler(this.Btn_Connect_Click);
 
             this.Btn_DisConnect.Font = new Font("Arial Black", 12f, System.Drawing.FontStyle.Bold, GraphicsUnit.Point, (byte)0);
-            this.Btn_DisConnect.Location = new Point(53+164, 138);
+            this.Btn_DisConnect.Location = new Point(217, 138);
             this.Btn_DisConnect.Name = "Btn_DisConnect";
             this.Btn_DisConnect.Size = new Size(122, 39);
             this.Btn_DisConnect.TabIndex = 0;

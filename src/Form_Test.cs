@@ -406,7 +406,7 @@ namespace GW_7433D_Utility
             byte[] btID = new byte[17] { 0x01, 0x02, 0x00, 0x00, 0x00, 0x06, 0x01, 0x10, 0x00, 0x00, 0x00, 0x02, 0x04, 0x23, 0x6A, 0x44, 0x01 };
             byte[] btOK = new byte[5] { 0x19,0x75,0x04,0x01,0x01};
             bool IsSave = false;
-            // If MForm.Connect_State = 1 ,close TCPclient of Form_Main (Form_Main keep on querying)
+            // If MForm.ConnectState = 1, close TCPclient of Form_Main (Form_Main keep on querying)
             if (MForm.ConnectState == 1)
             {
                 IsSave = MForm.IsSave;
@@ -523,7 +523,7 @@ namespace GW_7433D_Utility
 
                 // Send Discovery Node command.
                 byte[] btDiscovery = new byte[17] { 0x01, 0x02, 0x00, 0x00, 0x00, 0x06, 0x01, 0x10, 0x00, 0x00, 0x00, 0x02, 0x04, 0x23, 0x47, 0x44, 0x00 };
-                byte[] btRead1 = new byte[300];
+                byte[] btReadDiscovery = new byte[300];
 
                 try
                 {
@@ -532,26 +532,26 @@ namespace GW_7433D_Utility
                     try
                     {
                         EndPoint ep = MForm.ipe;
-                        MForm.MyTcpClient.Client.ReceiveFrom(btRead1, ref ep);
+                        MForm.MyTcpClient.Client.ReceiveFrom(btReadDiscovery, ref ep);
                         // Only a reply whose bytes 6 to 9 match the expected header is parsed. Any
                         // other reply leaves the fields empty and the timer off.
-                        if (btRead1[6] == 0x19 && btRead1[7] == 0x75 && btRead1[8] == 0x04 && btRead1[9] == 0x01)
+                        if (btReadDiscovery[6] == 0x19 && btReadDiscovery[7] == 0x75 && btReadDiscovery[8] == 0x04 && btReadDiscovery[9] == 0x01)
                         {
                             // Node entries are 23 bytes each, starting at offset 19, with the node
                             // ID as their first byte. For 3 nodes the IDs sit at 19, 42 and 65,
                             // and the serial settings start at 88.
-                            byte NodeCount = btRead1[12];
+                            byte NodeCount = btReadDiscovery[12];
                             UInt16 count = 0;
                             int i;
                             byte[] Nodes = new byte[10];
 
                             // Set GW-7433D's information.
                             Text_IP.Text = MForm.IPSave;
-                            Text_ModbusID.Text = btRead1[13].ToString();
+                            Text_ModbusID.Text = btReadDiscovery[13].ToString();
 
                             for (i = 0; i < NodeCount; i++)
                             {
-                                Nodes[i] = btRead1[19 + 23 * i];
+                                Nodes[i] = btReadDiscovery[19 + 23 * i];
                                 // Combo_Node sorts its items as text, so "10" is listed before
                                 // "2". The tick matches nodes by the parsed number, so the order
                                 // does not matter there.
@@ -568,7 +568,7 @@ namespace GW_7433D_Utility
 
                             string Com_Idx, Baudrate, Data_bit, Parity_bit, Stop_bit;
 
-                            if (btRead1[count++] == 0x02)
+                            if (btReadDiscovery[count++] == 0x02)
                             {
                                 Com_Idx = "Com2";
                             }
@@ -579,7 +579,7 @@ namespace GW_7433D_Utility
 
                             // Baud codes 0 to 7 map to 1200 through 115200 baud. Any other code is
                             // shown as unknown instead of failing.
-                            switch (btRead1[count++])
+                            switch (btReadDiscovery[count++])
                             {
                                 case 0:
                                     Baudrate = "1200";
@@ -610,7 +610,7 @@ namespace GW_7433D_Utility
                                     break;
                             }
 
-                            if (btRead1[count++] == 0x01)
+                            if (btReadDiscovery[count++] == 0x01)
                             {
                                 Data_bit = "7";
                             }
@@ -621,11 +621,11 @@ namespace GW_7433D_Utility
 
                             // Parity is read without advancing, because two comparisons use the
                             // same byte. The count++ below moves past it.
-                            if (btRead1[count] == 0x01)
+                            if (btReadDiscovery[count] == 0x01)
                             {
                                 Parity_bit = "0";
                             }
-                            else if (btRead1[count] == 0x02)
+                            else if (btReadDiscovery[count] == 0x02)
                             {
                                 Parity_bit = "1";
                             }
@@ -636,7 +636,7 @@ namespace GW_7433D_Utility
 
                             count++;
 
-                            if (btRead1[count++] == 0x01)
+                            if (btReadDiscovery[count++] == 0x01)
                             {
                                 Stop_bit = "1";
                             }
@@ -649,7 +649,7 @@ namespace GW_7433D_Utility
                             // 1 and stop bits byte 1 show as "Com2:9600,8.0.1".
                             Text_Comport.Text = Com_Idx + ":" + Baudrate + "," + Data_bit + "." + Parity_bit + "." + Stop_bit;
 
-                            if (btRead1[count++] == 0x00)
+                            if (btReadDiscovery[count++] == 0x00)
                             {
                                 Check_ListenMode.Checked = false;
                             }
@@ -662,7 +662,7 @@ namespace GW_7433D_Utility
 
                             // BitConverter uses the machine's byte order, which is little-endian
                             // on Windows, so the timeout is read low byte first.
-                            Text_SocketTimeout.Text = BitConverter.ToUInt32(btRead1, count).ToString() + " ms";
+                            Text_SocketTimeout.Text = BitConverter.ToUInt32(btReadDiscovery, count).ToString() + " ms";
 
                             // The timer starts only after a fully parsed settings reply, so a tick
                             // always has a selected node to look for.
