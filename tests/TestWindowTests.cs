@@ -17,7 +17,7 @@ namespace GW_7433D_Utility.Tests
                 Gw.ListenMode = 1;
                 Form_Main Main = Ui.Connect(out List<string> Boxes);
                 string[] Shown = null, Nodes = null, TxPDO10 = null, RxSDO10 = null, TxPDO2 = null, TxSDO2 = null;
-                bool InTestMode = false;
+                bool InTestMode = false, Listening = false;
                 Boxes = Ui.Run(() => Main.Test_Main.PerformClick(), F =>
                 {
                     InTestMode = Gw.TestMode;
@@ -31,12 +31,13 @@ namespace GW_7433D_Utility.Tests
                     Ui.Wait(1200);
                     TxPDO2 = Ui.Items(Ui.Get<ListBox>(F, "List_TxPDO"));
                     TxSDO2 = Ui.Items(Ui.Get<ListBox>(F, "List_TxSDO"));
-                    Assert.True(Ui.Get<CheckBox>(F, "Check_ListenMode").Checked);
+                    Listening = Ui.Get<CheckBox>(F, "Check_ListenMode").Checked;
                     F.Close();
                 });
 
                 Assert.Empty(Boxes);
                 Assert.True(InTestMode);
+                Assert.True(Listening);
                 Assert.Equal(new[] { "127.0.0.1", "1", "Com1:115200,8.0.1", "1000 ms" }, Shown);
                 Assert.Equal(new[] { "10", "2", "5" }, Nodes);
                 Assert.Matches("^18A  1  data: [0-9A-F]{2}$", Assert.Single(TxPDO10));
